@@ -235,19 +235,19 @@ public class TiffSpotChannelGenerator
             }
 
             // Resolution info (1005)
-            if (xresField != null && xresField.Length >= 2 && yresField != null && yresField.Length >= 2)
+            if (xresField != null && xresField.Length >= 1 && yresField != null && yresField.Length >= 1)
             {
                 // XResolution
-                double xresVal = xresField[0].ToInt() / (double)xresField[1].ToInt();
-                // Each resolution is a TIFF rational converted to 16.16 fixed point. 300/1 gives
-                // integer part 300 and fraction 0, so the value is 300 << 16 = 19660800. 145/2 =
-                // 72.5 gives (72 << 16) | 32768.
+                double xresVal = xresField[0].ToDouble();
+                // LibTiff hands each TIFF rational over as one number, converted here to 16.16
+                // fixed point. 300 gives integer part 300 and fraction 0, so the value is
+                // 300 << 16 = 19660800. 72.5 gives (72 << 16) | 32768.
                 int resFixedX = (int)xresVal;
                 int resFracX = (int)((xresVal - resFixedX) * 65536);
                 int resFixed32X = (resFixedX << 16) | resFracX;
 
                 // YResolution
-                double yresVal = yresField[0].ToInt() / (double)yresField[1].ToInt();
+                double yresVal = yresField[0].ToDouble();
                 int resFixedY = (int)yresVal;
                 int resFracY = (int)((yresVal - resFixedY) * 65536);
                 int resFixed32Y = (resFixedY << 16) | resFracY;

@@ -8,6 +8,7 @@
  * output is the layout TiffSpotChannelGenerator accepts.
  */
 using System.Drawing;
+using System.IO;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using BitMiracle.LibTiff.Classic;
@@ -20,8 +21,8 @@ namespace PrintVision
         public static void ConvertImageRgbToCmyk(string inputImagePath, string outputTiffPath)
         {
             // ICC profile paths
-            string inputIccPath = "ICC\\sRGB.icc";
-            string outputCmykIccPath = "ICC\\ISOcoated_v2_300_eci.icc";
+            string inputIccPath = Path.Combine("ICC", "sRGB.icc");
+            string outputCmykIccPath = Path.Combine("ICC", "ISOcoated_v2_300_eci.icc");
 
             // Validate input files
             if (!File.Exists(inputImagePath))
