@@ -33,13 +33,13 @@ namespace OpenCvSharp.Extensions
             }
 
             // OpenCV's B,G,R(,A) byte order is GDI+'s in memory, so rows copy as they are.
-            int rowBytes = src.Width * src.Channels();
+            int rowBytes = src.Width * src.Channels(), height = src.Height;
             var data = bitmap.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.WriteOnly, format);
             try
             {
                 unsafe
                 {
-                    for (int y = 0; y < src.Height; y++)
+                    for (int y = 0; y < height; y++)
                         Buffer.MemoryCopy((byte*)src.Ptr(y), (byte*)data.Scan0 + y * data.Stride, rowBytes, rowBytes);
                 }
             }

@@ -143,7 +143,7 @@ public class PrinterTests : IDisposable
     }
 
     [Fact]
-    public void DeviceControlFramesJsonWithItsByteLength()
+    public async Task DeviceControlFramesJsonWithItsByteLength()
     {
         var request = new PrintDeviceControl.Request
         {
@@ -173,7 +173,7 @@ public class PrinterTests : IDisposable
         control.Disconnect();
         listener.Stop();
 
-        var (sentHeader, sentBody) = received.Result;
+        var (sentHeader, sentBody) = await received;
         string json = Encoding.UTF8.GetString(sentBody);
         Assert.Equal(0xFEFE555Du, sentHeader[0]);
         Assert.Equal(5u, sentHeader[2]);

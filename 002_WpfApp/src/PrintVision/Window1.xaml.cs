@@ -27,7 +27,7 @@ namespace PrintVision
     /// <summary>
     /// test.xaml 的交互逻辑
     /// </summary>
-    public partial class Window1 : Window
+    public partial class Window1 : System.Windows.Window
     {
         /// <summary>
         /// Holds the last path confirmed in the dialog; cancelling leaves the previous value in

@@ -139,9 +139,145 @@ namespace WpfApp
                 td.SelectionBox = null;
             }
         }
+
+        /// <summary>
+        /// In hand-tool mode a press starts dragging the view; otherwise it clears the selection
+        /// and starts a rubber-band box. Either way the canvas captures the mouse until
+        /// DesignCanvas_MouseLeftButtonUp.
+        /// </summary>
+        private void DesignCanvas_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (!(sender is Canvas canvas)) return;
+            var td = GetCurrentTabData();
+            if (td == null) return;
+
+            if (_isHandToolMode)
+            {
+                // Measured against the ScrollViewer, as DesignCanvas_MouseMove does.
+                _isDraggingView = true;
+                _dragViewStart = e.GetPosition(td.ScrollViewer);
+                _startHOffset = td.ScrollViewer.HorizontalOffset;
+                _startVOffset = td.ScrollViewer.VerticalOffset;
+                canvas.CaptureMouse();
+                e.Handled = true;
+                return;
+            }
+
+            // 划选：从按下点开始一个零尺寸的选框
+            DeselectAllImages(td);
+            td.IsSelecting = true;
+            td.SelectionBoxStart = e.GetPosition(canvas);
+            td.SelectionBox = new Rectangle
+            {
+                Stroke = Brushes.DodgerBlue,
+                StrokeThickness = 1,
+                Fill = new SolidColorBrush(Color.FromArgb(40, 30, 144, 255)),
+                IsHitTestVisible = false,
+                Width = 0,
+                Height = 0
+            };
+            Canvas.SetLeft(td.SelectionBox, td.SelectionBoxStart.X);
+            Canvas.SetTop(td.SelectionBox, td.SelectionBoxStart.Y);
+            canvas.Children.Add(td.SelectionBox);
+            canvas.CaptureMouse();
+            e.Handled = true;
+        }
         #endregion
 
         #region 导入图片（包括粘贴、创建画布）
+
+        /// <summary>
+        /// 新建画布标签页：白色底板按所选尺寸放在 (2000, 2000)，其后是提示文字；
+        /// 标尺、滚动视图和标签头一起建好，并切换到新标签。
+        /// </summary>
+        private void CreateNewCanvasTab()
+        {
+            // Canvas units are millimetres, so "350X450mm(UV)" gives a 350 by 450 border.
+            string sizeText = ((ComboBoxItem)CanvasSizeComboBox.SelectedItem)?.Content?.ToString() ?? "350X450mm(UV)";
+            string[] dims = sizeText.Substring(0, sizeText.IndexOf("mm")).Split('X');
+            var rulerBrush = new SolidColorBrush(Color.FromRgb(0x33, 0x33, 0x33));
+
+            var td = new TabData
+            {
+                DesignCanvas = new Canvas { Background = new SolidColorBrush(Color.FromRgb(0x2B, 0x2B, 0x2B)) },
+                TopRuler = new Canvas { Height = 20, ClipToBounds = true, Background = rulerBrush },
+                LeftRuler = new Canvas { Width = 20, ClipToBounds = true, Background = rulerBrush }
+            };
+
+            // The white border comes first and the hint second: ImportImages relies on both.
+            var whiteBorder = new Border { Background = Brushes.White, Width = double.Parse(dims[0]), Height = double.Parse(dims[1]) };
+            Canvas.SetLeft(whiteBorder, 2000);
+            Canvas.SetTop(whiteBorder, 2000);
+            td.DesignCanvas.Children.Add(whiteBorder);
+            var hint = new TextBlock { Text = "Import or drop images here", Foreground = Brushes.Gray, FontSize = 14 };
+            Canvas.SetLeft(hint, 2010);
+            Canvas.SetTop(hint, 2010);
+            td.DesignCanvas.Children.Add(hint);
+
+            td.DesignCanvas.MouseLeftButtonDown += DesignCanvas_MouseLeftButtonDown;
+            td.DesignCanvas.MouseMove += DesignCanvas_MouseMove;
+            td.DesignCanvas.MouseLeftButtonUp += DesignCanvas_MouseLeftButtonUp;
+
+            td.ScrollViewer = new ScrollViewer
+            {
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Visible,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Visible,
+                Content = td.DesignCanvas
+            };
+            td.ScrollViewer.ScrollChanged += PageScroll_Changed;
+            UpdateCanvasSize(td);
+
+            // Rulers on the top and left, the scrolled canvas beside them.
+            var content = new Grid();
+            content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            content.RowDefinitions.Add(new RowDefinition());
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            content.ColumnDefinitions.Add(new ColumnDefinition());
+            Grid.SetColumn(td.TopRuler, 1);
+            Grid.SetRow(td.LeftRuler, 1);
+            Grid.SetRow(td.ScrollViewer, 1);
+            Grid.SetColumn(td.ScrollViewer, 1);
+            content.Children.Add(td.TopRuler);
+            content.Children.Add(td.LeftRuler);
+            content.Children.Add(td.ScrollViewer);
+
+            var header = new RadioButton
+            {
+                Content = $"Canvas {_tabCounter++}",
+                GroupName = "CanvasTabs",
+                Style = (Style)FindResource(typeof(ToggleButton)),
+                Padding = new Thickness(10, 4, 10, 4),
+                Margin = new Thickness(0, 0, 4, 0)
+            };
+            header.Checked += Tabs_Checked;
+            TabHeadersPanel.Children.Insert(TabHeadersPanel.Children.IndexOf(_addTabButton), header);
+            _headerToContent[header] = content;
+            _headerToData[header] = td;
+
+            StartCardsPanel.Visibility = Visibility.Collapsed;
+            TabHeadersPanel.Visibility = Visibility.Visible;
+            TabContentControl.Visibility = Visibility.Visible;
+            FunctionPanel.Visibility = Visibility.Visible;
+            header.IsChecked = true;
+        }
+
+        private void AddTabButton_Click(object sender, RoutedEventArgs e)
+        {
+            CreateNewCanvasTab();
+        }
+
+        /// <summary>
+        /// 显示该标签的画布，并刷新图片信息、效果选项和标尺
+        /// </summary>
+        private void SelectTab(RadioButton header)
+        {
+            if (!_headerToContent.TryGetValue(header, out UIElement content)) return;
+            TabContentControl.Content = content;
+            TabData td = _headerToData[header];
+            UpdateSelectedImageInfo(td);
+            UpdateEffectOptions(td);
+            UpdateRulers(td);
+        }
 
         /// <summary>
         /// 确保当前有一个可用的设计画布标签页（若无则新建一个）
@@ -448,6 +584,31 @@ namespace WpfApp
             }
         }
         #endregion
+        /// <summary>
+        /// Sets the one selected image to percent of its original millimetre size, e.g. 150 on a
+        /// 100 by 80 mm image gives 150 by 120, and keeps its scale and outline in step.
+        /// </summary>
+        private void ApplyImageZoom(double percent)
+        {
+            var td = GetCurrentTabData();
+            if (td == null || td.SelectedImages.Count != 1) return;
+            var img = td.SelectedImages[0];
+            if (!(img.Tag is ImageSettings settings) || settings.OriginalWidthMm <= 0) return;
+
+            RecordState(td, true);
+            double scale = percent / 100.0;
+            img.Width = settings.OriginalWidthMm * scale;
+            img.Height = settings.OriginalHeightMm * scale;
+            settings.CurrentScaleX = scale;
+            settings.CurrentScaleY = scale;
+            if (td.SelectionRects.Count > 0)
+            {
+                td.SelectionRects[0].Width = img.Width;
+                td.SelectionRects[0].Height = img.Height;
+            }
+            UpdateCanvasSize(td);
+            UpdateRulers(td);
+        }
         private void ApplyImageZoomDelta(double delta)
         {
             // double.Parse throws on non-numeric combo text, so the text must hold a number with

@@ -17,13 +17,13 @@ using Microsoft.Win32;
 
 namespace WpfApp
 {
-    public class Photoshop
+    public partial class Photoshop
     {
         /// <summary>
         /// Shared by both overloads; null means no editor is bound, which lets the parameterless
         /// overload skip its dialog.
         /// </summary>
-        public static object? psApp;
+        public static dynamic psApp;
 
         /// <summary>
         /// The nCmdShow value that ShowWindow uses to hide a window.

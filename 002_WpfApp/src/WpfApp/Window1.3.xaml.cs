@@ -36,7 +36,7 @@ using OpenCvSharp;
 using OpenCvSharp.Extensions; // OpenCV .NET
 using Newtonsoft.Json;           // 用于 JSON 解析
 using Newtonsoft.Json.Linq;
-using WpfApp.Helpers;
+using PrintVision;
 
 namespace WpfApp
 {
@@ -73,7 +73,7 @@ namespace WpfApp
             try
             {
                 // A null result is reported as a plain failure, and the image is left untouched.
-                var result = await AiHttpClient.RemoveBackgroundAsync(bitmap, modelName);
+                BitmapSource result = await AiHttpClient.RemoveBackgroundAsync(bitmap, modelName);
                 if (result != null)
                 {
                     // The uncropped result is shown first; only the crop option replaces it again

@@ -723,5 +723,26 @@ namespace WpfApp
             professionalCard.MouseDown += (s, e) => UpdateCardSelection(professionalCard, standardCard);
         }
 
+        /// <summary>
+        /// Works like Card2's SelectCropCard: the clicked card turns white and the other gray.
+        /// </summary>
+        private void UpdateCardSelection(Border clickedCard, Border otherCard)
+        {
+            clickedCard.BorderBrush = Brushes.White;
+            otherCard.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 66, 66, 66));
+        }
+
+        /// <summary>
+        /// Attached after InitializeComponent, so the radio button checked in the XAML builds no
+        /// card; the constructor calls Card1 itself.
+        /// </summary>
+        private void SetupEffectButtons()
+        {
+            RbUpscale.Checked += EffectRadioButton_Checked;
+            RbRemoveBg.Checked += EffectRadioButton_Checked;
+            RbTexture.Checked += EffectRadioButton_Checked;
+            RbGloss.Checked += EffectRadioButton_Checked;
+        }
+
     }
 }

@@ -121,6 +121,12 @@ namespace WpfApp
             public bool OilPainting { get; set; } = true;
             public bool GlossAdd { get; set; } = false;
             public bool GlossContinuous { get; set; } = false;
+            public bool UpscaleApplied { get; set; }
+            public string UpscaleMode { get; set; }
+            public bool RemoveBgApplied { get; set; }
+            public string RemoveBgModel { get; set; }
+            public string RemoveBgOutputSize { get; set; }
+            public bool TextureApplied { get; set; }
             public System.Windows.Media.Imaging.BitmapSource? OriginalSource { get; set; }
             public Mat? TexturePreview { get; set; }
             public Mat? GlossMask { get; set; }
@@ -142,6 +148,16 @@ namespace WpfApp
                     OilPainting = OilPainting,
                     GlossAdd = GlossAdd,
                     GlossContinuous = GlossContinuous,
+                    UpscaleApplied = UpscaleApplied,
+                    UpscaleMode = UpscaleMode,
+                    RemoveBgApplied = RemoveBgApplied,
+                    RemoveBgModel = RemoveBgModel,
+                    RemoveBgOutputSize = RemoveBgOutputSize,
+                    TextureApplied = TextureApplied,
+                    OriginalWidthMm = OriginalWidthMm,
+                    OriginalHeightMm = OriginalHeightMm,
+                    CurrentScaleX = CurrentScaleX,
+                    CurrentScaleY = CurrentScaleY,
                     OriginalSource = OriginalSource?.Clone(),
                     TexturePreview = TexturePreview?.Clone(),
                     GlossMask = GlossMask?.Clone()
@@ -182,9 +198,8 @@ namespace WpfApp
         {
             var td = GetCurrentTabData();
             if (td == null) return;
-            // The ScrollViewer is looked up inside the selected tab's content each time, not
-            // cached.
-            var sv = FindVisualChild<ScrollViewer>(Tabs.Tabs[Tabs.SelectedIndex].Content) as ScrollViewer;
+            // The ScrollViewer is the one the current tab keeps in its TabData.
+            var sv = td.ScrollViewer;
             if (sv == null) return;
 
             double initialMargin = 1986;

@@ -25,11 +25,10 @@ using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using BitMiracle.LibTiff.Classic;
 using DrawingPoint = System.Windows.Point;
-using LcmsNET;
+using lcmsNET;
 using Microsoft.Win32;
 using System.ComponentModel;
 using MaterialDesignThemes.Wpf;
-using PrinterGUI;
 using PrintVision;
 
 namespace WpfApp
@@ -186,6 +185,9 @@ namespace WpfApp
             }
 
             tcpUploader = new PrintVision.MainViewModel();
+            // The printer panel binds to the view model, which disconnects when the window closes.
+            DataContext = tcpUploader;
+            this.Closing += tcpUploader.OnWindowClosing;
 
             //设置文档视图
             this.MaxHeight = this.MaxHeight + MinImageDistance;
@@ -316,9 +318,9 @@ namespace WpfApp
 
                 if (!(win.ShowDialog() ?? false)) return;
 
-                // State is recorded with pushToUndo only after both dialogs are accepted, so
+                // State is recorded, clearing redo, only after both dialogs are accepted, so
                 // cancelling leaves the history untouched.
-                RecordState(td, pushToUndo: true);
+                RecordState(td, clearRedo: true);
                 ImportImages(td, files, win.KeepOriginal,
                                       win.LockWidth, win.WidthMm,
                                       win.LockHeight, win.HeightMm);
@@ -344,6 +346,12 @@ namespace WpfApp
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        // 打开测试窗口
+        private void OpenTestWindow_Click(object sender, RoutedEventArgs e)
+        {
+            new PrintVision.Window1().Show();
         }
 
 
@@ -507,6 +515,36 @@ namespace WpfApp
             // leaves it during a fast drag.
             img.CaptureMouse();
             e.Handled = true;
+        }
+
+        /// <summary>
+        /// Ends a drag or resize. A resized image's size is stored as its scale against the
+        /// original millimetre size, which SaveImageToTiff prints at.
+        /// </summary>
+        private void Image_MouseLeftButtonUp(object sender, MouseButtonEventArgs e, TabData td)
+        {
+            if (sender is not System.Windows.Controls.Image img) return;
+
+            bool wasResizing = td.IsResizing;
+            td.IsDragging = false;
+            td.IsResizing = false;
+            img.ReleaseMouseCapture();
+
+            if (wasResizing)
+            {
+                foreach (var im in td.SelectedImages)
+                {
+                    if (im.Tag is ImageSettings settings && settings.OriginalWidthMm > 0 && settings.OriginalHeightMm > 0)
+                    {
+                        settings.CurrentScaleX = im.Width / settings.OriginalWidthMm;
+                        settings.CurrentScaleY = im.Height / settings.OriginalHeightMm;
+                    }
+                }
+            }
+
+            UpdateSelectedImageInfo(td);
+            UpdateCanvasSize(td);
+            UpdateRulers(td);
         }
 
         private void Image_MouseMove(object sender, MouseEventArgs e, TabData td)
@@ -783,6 +821,18 @@ namespace WpfApp
             img.ContextMenu = CreateContextMenu();
 
             return img;
+        }
+
+        /// <summary>
+        /// Copy, Paste and Delete run through the window's command bindings.
+        /// </summary>
+        private ContextMenu CreateContextMenu()
+        {
+            var menu = new ContextMenu();
+            menu.Items.Add(new MenuItem { Header = "Copy", Command = ApplicationCommands.Copy });
+            menu.Items.Add(new MenuItem { Header = "Paste", Command = ApplicationCommands.Paste });
+            menu.Items.Add(new MenuItem { Header = "Delete", Command = ApplicationCommands.Delete });
+            return menu;
         }
 
     }
