@@ -2,8 +2,9 @@
  * Turns an 8-bit CMYK TIFF into a five-channel Photoshop document whose fifth channel is a named
  * spot channel filled with one constant value. GenerateWhiteSpotChannel reads the TIFF into
  * separate per-channel planes. It then writes the header, asks BuildPhotoshopIRB_Full for the
- * image resource section, and finally writes the planes uncompressed. The resource builder relies
- * on BuildPascalStringSeries and WriteResourceBlock for length-prefixed, even-padded fields. Every
+ * image resource section, and finally writes one compression word and the planes uncompressed.
+ * The resource builder relies on BuildPascalStringSeries and WriteResourceBlock for
+ * length-prefixed, even-padded fields. Every
  * multi-byte number goes through the BigEndian helpers because the format is big-endian whatever
  * the host byte order.
  */
@@ -59,7 +60,7 @@ public class TiffSpotChannelGenerator
             // --- 读取 CMYK 数据，按通道存储 ---
             byte[][] channels = new byte[5][]; // 0-3 CMYK, 4 spot
             // Each plane holds width*height bytes in row-major order, the same layout the image
-            // data section is written in, so the planes go out unchanged later.
+            // data section is written in; only the CMYK values are inverted on the way out.
             for (int i = 0; i < 5; i++)
                 channels[i] = new byte[width * height];
 
@@ -148,12 +149,15 @@ public class TiffSpotChannelGenerator
 
                 // Write image data in CMYK + Spot order
                 ushort compression = 0; // raw
-                // Each plane is preceded by a two-byte compression value of 0 and written as
+                // One two-byte compression value of 0 precedes all the planes, each written as
                 // width*height raw bytes, in the same C, M, Y, K, spot order as the names in block
-                // 1008.
+                // 1008. PSD stores CMYK ink inverted (255 is no ink), so those four planes are
+                // written as 255 - value; the spot plane goes out as it is.
+                bw.Write(BigEndian(compression));
                 for (int ch = 0; ch < 5; ch++)
                 {
-                    bw.Write(BigEndian(compression));
+                    for (int i = 0; ch < 4 && i < channels[ch].Length; i++)
+                        channels[ch][i] = (byte)(255 - channels[ch][i]);
                     bw.Write(channels[ch]);
                 }
             }

@@ -286,12 +286,13 @@ public class ImagingTests : IDisposable
         Assert.Equal(dpi > 0 ? new[] { 1006, 1007, 1008, 1009, 1005 } : new[] { 1006, 1007, 1008, 1009 }, ids);
         if (dpi > 0)
             Assert.Equal(300 << 16, BigEndian(psd, resourceEnd - 16, 4));   // 16.16 fixed point
+        Assert.Equal(0, BigEndian(psd, at, 2));   // one compression word before all planes
+        at += 2;
         for (int ch = 0; ch < 5; ch++)
         {
-            Assert.Equal(0, BigEndian(psd, at, 2));
-            byte[] plane = psd.Skip(at + 2).Take(6).ToArray();
-            Assert.Equal(ch < 4 ? Enumerable.Range(0, 6).Select(i => (byte)(10 * ch + i)) : Enumerable.Repeat((byte)200, 6), plane);
-            at += 2 + 6;
+            byte[] plane = psd.Skip(at).Take(6).ToArray();
+            Assert.Equal(ch < 4 ? Enumerable.Range(0, 6).Select(i => (byte)(255 - (10 * ch + i))) : Enumerable.Repeat((byte)200, 6), plane);
+            at += 6;
         }
         Assert.Equal(psd.Length, at);
     }
