@@ -77,6 +77,9 @@ public class PrinterTests : IDisposable
         var offline = new MainViewModel();
         Assert.Equal("Red", offline.IsOn);
         Assert.Equal("Red", offline.HeartBeat);
+        offline.SendCommand.Execute("heartbeat");   // no reply comes, and none is parsed
+        Assert.Equal("Red", offline.IsOn);
+        Assert.Equal("Red", offline.HeartBeat);
     }
 
     [Fact]

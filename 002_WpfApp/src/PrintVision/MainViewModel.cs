@@ -69,8 +69,8 @@ namespace PrintVision
                     }
                     catch
                     {
-                        // A failed heartbeat lands here; checkConnect may set isConnect to false,
-                        // which ends the loop on its next test.
+                        // A heartbeat that throws lands here; checkConnect may set isConnect to
+                        // false, which ends the loop on its next test.
                         checkConnect();
                     }
                 }
@@ -207,8 +207,8 @@ namespace PrintVision
 
         /// <summary>
         /// Builds a msg_type 3 request with an empty body, sends it, and returns the request and
-        /// the reply as indented JSON. A failed send leaves json_string null, and parsing it then
-        /// throws; the heartbeat loop catches that exception.
+        /// the reply as indented JSON. A failed send leaves json_string null; nothing is parsed
+        /// then, and checkConnect updates the status colours.
         /// </summary>
         private (string, string) SendHeartBeat()
         {
@@ -233,7 +233,7 @@ namespace PrintVision
             string json1 = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(input), Formatting.Indented);
 
             _printDeviceControl.SendMessage(request, out string json_string);
-            JObject json = JObject.Parse(json_string);
+            JObject json = json_string == null ? null : JObject.Parse(json_string);
             if (json == null)
             {
                 checkConnect();

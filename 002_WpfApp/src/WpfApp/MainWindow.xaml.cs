@@ -565,7 +565,8 @@ namespace WpfApp
         // 选择下拉框时直接设置图片缩放倍数
         private void ImgZoomCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (e.AddedItems.Count == 0) return;
+            // The program's own writes to the text only show a zoom; they must not apply one.
+            if (e.AddedItems.Count == 0 || _isUpdatingZoomText) return;
             if (e.AddedItems[0] is ComboBoxItem item)
             {
                 // A trailing % is stripped so "150%" and "150" parse alike; text that doesn't
@@ -617,7 +618,9 @@ namespace WpfApp
             // Clamping keeps the sum in 10 to 1000, so 1000 plus 10 stays 1000 and 15 minus 10
             // becomes 10.
             double newVal = Math.Clamp(current + delta, 10, 1000);
+            _isUpdatingZoomText = true;
             ImgZoomCombo.Text = $"{newVal}%";
+            _isUpdatingZoomText = false;
             ApplyImageZoom(newVal);
         }
         /// <summary>
@@ -628,16 +631,27 @@ namespace WpfApp
         {
             double current = double.Parse(ImgZoomCombo.Text.TrimEnd('%'));
             double newVal = Math.Clamp(current, 10, 1000);
+            _isUpdatingZoomText = true;
             ImgZoomCombo.Text = $"{newVal}%";
+            _isUpdatingZoomText = false;
             ApplyImageZoom(newVal);
+        }
+        // 在下拉框中按回车时应用输入的缩放倍数
+        private void ImgZoomCombo_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+                ApplyImageZoomDelta();
         }
         private void UpdateSelectedImageInfo(TabData td)
         {
             // With no tab or no selection the panel is disabled and the display reset to 100%.
+            // The text written here only shows the zoom, so it must not select and apply an item.
+            _isUpdatingZoomText = true;
             if (td == null || td.SelectedImages.Count == 0)
             {
                 ImgZoomPanel.IsEnabled = false;
                 ImgZoomCombo.Text = "100%";
+                _isUpdatingZoomText = false;
                 return;
             }
             // 仅当选中一张图片时启用图片放大滑块
@@ -659,6 +673,7 @@ namespace WpfApp
                     ImgZoomCombo.Text = "100%";
                 }
             }
+            _isUpdatingZoomText = false;
         }
 
         private void UpdateRulers(TabData td)

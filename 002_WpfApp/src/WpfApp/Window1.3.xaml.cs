@@ -65,7 +65,7 @@ namespace WpfApp
             {
                 "General Model" => "isnet-general-use",
                 "Anime Model" => "isnet-anime",
-                "Human model" => "u2net_human_seg",
+                "Human Model" => "u2net_human_seg",
                 _ => "isnet-general-use"
             };
 
@@ -80,8 +80,8 @@ namespace WpfApp
                     // below.
                     img.Source = result;
 
-                    // 仅当 outputSize 为 "裁剪到边缘" 时裁剪透明边缘
-                    if (outputSize == "裁剪到边缘")
+                    // 仅当 outputSize 为 "Crop to Edges" 时裁剪透明边缘
+                    if (outputSize == "Crop to Edges")
                     {
                         // Trimming runs only when the output-size string equals the literal
                         // compared above; any other option keeps the full canvas size returned by
@@ -513,12 +513,12 @@ namespace WpfApp
                     s.RemoveBgApplied = true;
                     if (EffectOptionsPanel.Content is StackPanel panel)
                     {
-                        // Relies on the remove-background card layout: each child StackPanel holds
-                        // a label and then a ComboBox at index 1.
-                        var comboModel = (panel.Children[0] as StackPanel)?.Children[1] as ComboBox;
-                        var comboSize = (panel.Children[1] as StackPanel)?.Children[1] as ComboBox;
-                        s.RemoveBgModel = (comboModel?.SelectedItem as ComboBoxItem)?.Content.ToString() ?? "General Model";
-                        s.RemoveBgOutputSize = (comboSize?.SelectedItem as ComboBoxItem)?.Content.ToString() ?? "裁剪到边缘";
+                        // Relies on the remove-background card layout: the three model cards stand
+                        // in rows 1 to 3, the two crop cards in row 5. The chosen card of each group
+                        // has the white border and carries its name in Tag.
+                        var cards = panel.Children.OfType<StackPanel>().SelectMany(row => row.Children.OfType<Border>()).ToList();
+                        s.RemoveBgModel = cards.Take(3).FirstOrDefault(c => c.BorderBrush == Brushes.White)?.Tag as string ?? "General Model";
+                        s.RemoveBgOutputSize = cards.Skip(3).FirstOrDefault(c => c.BorderBrush == Brushes.White)?.Tag as string ?? "Crop to Edges";
                         // Images are processed one at a time, and each awaited request finishes
                         // before the next image starts.
                         await ApplyRemoveBg(img, s.RemoveBgModel, s.RemoveBgOutputSize);
@@ -527,9 +527,9 @@ namespace WpfApp
                 else if (RbTexture.IsChecked == true)
                 {
                     s.TextureApplied = true;
-                    // Reads the first child of the panel's second StackPanel as the opacity
-                    // slider; if that cast fails, the stored opacity stays unchanged.
-                    var slider = (EffectOptionsPanel.Content as StackPanel)?.Children[1] as StackPanel;
+                    // Reads the first child of panel child 9, the white-ink opacity slider, as the
+                    // opacity; if that cast fails, the stored opacity stays unchanged.
+                    var slider = (EffectOptionsPanel.Content as StackPanel)?.Children[9] as StackPanel;
                     if (slider?.Children[0] is Slider opacitySlider)
                         s.TextureOpacity = opacitySlider.Value;
                 }

@@ -50,6 +50,7 @@ namespace WpfApp
         private DrawingPoint _dragViewStart;
         private double _startHOffset, _startVOffset;
         private bool _isUpdatingTextureUI = false;
+        private bool _isUpdatingZoomText = false;
 
         // 视图
         private int _tabCounter = 1;
