@@ -18,7 +18,7 @@ namespace PrintVision
         /// One static client serves every call, and the relative paths below resolve against its
         /// base address.
         /// </summary>
-        private static readonly HttpClient client = new HttpClient { BaseAddress = new Uri("http://imageservice.example") };
+        private static readonly HttpClient client = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("PRINTVISION_IMAGE_SERVICE") ?? "http://imageservice.example") };
 
 
         /// <summary>
