@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 public static class ExeLinkGenerator
 {
@@ -23,7 +24,9 @@ public static class ExeLinkGenerator
 
         exePath = Path.GetFullPath(exePath);
 
-        string exeName = Path.GetFileNameWithoutExtension(exePath).ToLower();
+        // A URL scheme takes only ASCII letters, digits, '+', '-' and '.', so any other character
+        // of the file name is left out.
+        string exeName = Regex.Replace(Path.GetFileNameWithoutExtension(exePath).ToLowerInvariant(), "[^a-z0-9+.-]", "");
         string protocol = $"open-{exeName}";
 
         RegisterProtocol(protocol, exePath);

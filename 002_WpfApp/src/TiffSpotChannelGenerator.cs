@@ -190,7 +190,7 @@ public class TiffSpotChannelGenerator
                     ushort compression = i < 4 ? (ushort)2 : (ushort)8; // CMYK RLE, Spot RAW
                     ushort[] bounds = new ushort[4] { 0, 0, 0, 0 };
                     ushort bitsPerPixel = 100;
-                    byte channelType = 0;
+                    byte channelType = i < 4 ? (byte)0 : (byte)2; // kind 2 marks the spot channel
 
                     slices.Write(BigEndian(compression), 0, 2);
                     for (int j = 0; j < 4; j++)

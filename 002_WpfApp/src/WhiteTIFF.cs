@@ -260,7 +260,10 @@ public class WhiteTIFF
         try
         {
             // 创建临时 TIFF 文件路径，并将其后缀暂时改为 .tif 以符合转换工具的要求
-            tempTiffPath = Path.ChangeExtension(Path.GetTempFileName(), ".tif");
+            string tempFile = Path.GetTempFileName();
+            tempTiffPath = Path.ChangeExtension(tempFile, ".tif");
+            // GetTempFileName leaves an empty file behind, which only served to reserve the name.
+            File.Delete(tempFile);
 
             // 调用现有的转换方法，将原图转为物理存在的临时 CMYK TIFF
             ConvertImageRgbToCmyk(inputPath, tempTiffPath, out _, out _);

@@ -24,9 +24,9 @@ namespace wpfdialogs
 				}
 				// The current bounds are saved so the next double click can restore them.
 				rcNormal = new Rect (Left, Top, Width, Height);
-				Left = 0;
-				Top = 0;
 				Rect rc = System.Windows.SystemParameters.WorkArea;
+				Left = rc.Left;
+				Top = rc.Top;
 				Width = rc.Width;
 				Height = rc.Height;
 			}

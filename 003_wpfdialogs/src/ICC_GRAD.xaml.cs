@@ -44,12 +44,12 @@ namespace wpfdialogs
                     // サイズを変えると、ResizeModeの設定によっては、そこへ移動することがある。
                     rcNormal = new Rect(Left, Top, Width, Height);
 
-                    // 現在のウィンドウを画面左上へ移動
-                    Left = 0;
-                    Top = 0;
+                    // 現在のウィンドウを作業領域の左上へ移動
+                    var r = SystemParameters.WorkArea;
+                    Left = r.Left;
+                    Top = r.Top;
 
                     // ディスプレイサイズを適用
-                    var r = SystemParameters.WorkArea;
                     Width = r.Width;
                     Height = r.Height;
                 }

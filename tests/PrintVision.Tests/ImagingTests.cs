@@ -286,6 +286,10 @@ public class ImagingTests : IDisposable
         Assert.Equal(dpi > 0 ? new[] { 1006, 1007, 1008, 1009, 1005 } : new[] { 1006, 1007, 1008, 1009 }, ids);
         if (dpi > 0)
             Assert.Equal(300 << 16, BigEndian(psd, resourceEnd - 16, 4));   // 16.16 fixed point
+        // Block 1007's data, 12 bytes past its signature, holds five 14-byte records; the kind
+        // byte of the last is 2, a spot channel.
+        int records = Enumerable.Range(0, resourceEnd).First(i => BigEndian(psd, i, 4) == 0x3842494D && BigEndian(psd, i + 4, 2) == 1007) + 12;
+        Assert.Equal(new byte[] { 0, 0, 0, 0, 2 }, Enumerable.Range(0, 5).Select(r => psd[records + 14 * r + 12]));
         Assert.Equal(0, BigEndian(psd, at, 2));   // one compression word before all planes
         at += 2;
         for (int ch = 0; ch < 5; ch++)

@@ -77,6 +77,8 @@ public class PrinterTests : IDisposable
         var offline = new MainViewModel();
         Assert.Equal("Red", offline.IsOn);
         Assert.Equal("Red", offline.HeartBeat);
+        offline.SendCommand.Execute("pause");       // the failed send shows an empty reply
+        WaitFor(() => offline.ReceiveMessage == "null");
         offline.SendCommand.Execute("heartbeat");   // no reply comes, and none is parsed
         Assert.Equal("Red", offline.IsOn);
         Assert.Equal("Red", offline.HeartBeat);
@@ -174,6 +176,14 @@ public class PrinterTests : IDisposable
         Assert.True(control.Connect());
         Assert.True(control.SendMessage(request, out string answer));
         control.Disconnect();
+
+        // A peer that takes the connection and never answers ends the exchange after the timeout.
+        var silent = new PrintDeviceControl("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        Assert.True(silent.Connect());
+        var unanswered = Task.Run(() => silent.SendMessage(request, out _));
+        Assert.Same(unanswered, await Task.WhenAny(unanswered, Task.Delay(TimeSpan.FromSeconds(20))));
+        Assert.False(await unanswered);
+        silent.Disconnect();
         listener.Stop();
 
         var (sentHeader, sentBody) = await received;

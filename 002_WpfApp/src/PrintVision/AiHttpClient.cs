@@ -24,7 +24,7 @@ namespace PrintVision
         /// <summary>
         /// 调用 /remove_bg 方法，去除图片背景。
         /// </summary>
-        public static async Task<BitmapImage?> RemoveBackgroundAsync(BitmapSource input, string modelKey = "isnet-general-use")
+        public static async Task<BitmapImage?> RemoveBackgroundAsync(BitmapSource input, string modelKey = "isnet-general-use", CancellationToken cancellationToken = default)
         {
             string base64 = ImageConverter.ImageSourceToBase64(input);
 
@@ -35,8 +35,8 @@ namespace PrintVision
 
             // Any HTTP status is read as text. A body that is not JSON, or lacks "status", throws
             // from parsing or GetProperty rather than returning null.
-            var response = await client.PostAsync("/remove_bg", content);
-            var responseString = await response.Content.ReadAsStringAsync();
+            var response = await client.PostAsync("/remove_bg", content, cancellationToken);
+            var responseString = await response.Content.ReadAsStringAsync(cancellationToken);
 
             var json = JsonDocument.Parse(responseString);
             if (json.RootElement.GetProperty("status").GetString() == "ok")
@@ -51,7 +51,7 @@ namespace PrintVision
         /// <summary>
         /// 调用 /enhance 方法，对图像进行增强处理。
         /// </summary>
-        public static async Task<BitmapImage?> EnhanceAsync(BitmapSource input)
+        public static async Task<BitmapImage?> EnhanceAsync(BitmapSource input, CancellationToken cancellationToken = default)
         {
             string base64 = ImageConverter.ImageSourceToBase64(input);
 
@@ -61,8 +61,8 @@ namespace PrintVision
 });
 
             // Same request and reply handling as RemoveBackgroundAsync, without a model field.
-            var response = await client.PostAsync("/enhance", content);
-            var responseString = await response.Content.ReadAsStringAsync();
+            var response = await client.PostAsync("/enhance", content, cancellationToken);
+            var responseString = await response.Content.ReadAsStringAsync(cancellationToken);
 
             var json = JsonDocument.Parse(responseString);
             if (json.RootElement.GetProperty("status").GetString() == "ok")

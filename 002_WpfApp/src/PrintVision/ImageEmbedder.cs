@@ -36,12 +36,13 @@ namespace PrintVision
                     var rect = Cv2.BoundingRect(contour);
                     if (rect.Width > 20 && rect.Height > 20)
                     {
-                        Mat resized = new();
+                        using Mat resized = new();
                         Cv2.Resize(wallpaper, resized, new OpenCvSharp.Size(rect.Width, rect.Height));
                         // The Mat built from rect shares testImage's pixels, so the copy writes
                         // into testImage itself. It fills the whole axis-aligned box, including
                         // corners outside a tilted quadrilateral.
-                        resized.CopyTo(new Mat(testImage, rect));
+                        using (var region = new Mat(testImage, rect))
+                            resized.CopyTo(region);
                     }
                 }
             }

@@ -319,7 +319,7 @@ namespace PrintVision
                         break;
                     case "addFile":
 
-                        if (!Directory.Exists(SelectedFilePath) && string.IsNullOrEmpty(SelectedFilePath)) return;
+                        if (!File.Exists(SelectedFilePath)) return;
                         // Uses the name and type derived when SelectedFilePath was last set.
                         body = new
                         {
@@ -368,8 +368,14 @@ namespace PrintVision
                 // reply arrives.
                 SendMessage = json1;
 
+                // A failed send leaves json_string null: nothing is parsed, the reply shows null
+                // and checkConnect updates the status colours.
                 _printDeviceControl.SendMessage(request, out string json_string);
-                JObject json = JObject.Parse(json_string);
+                JObject json = json_string == null ? null : JObject.Parse(json_string);
+                if (json == null)
+                {
+                    checkConnect();
+                }
                 string json2 = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(JsonConvert.SerializeObject(json)), Formatting.Indented);
                 ReceiveMessage = json2;
             });

@@ -21,7 +21,7 @@ public partial class PrintDeviceControl
     private readonly string _address;
     private readonly int _port;
     /// <summary>
-    /// Both are replaced on every Connect and closed only by Disconnect.
+    /// Both are closed and replaced on every Connect, and closed by Disconnect.
     /// </summary>
     private TcpClient _tcpClient;
     private NetworkStream _networkStream;
@@ -49,7 +49,11 @@ public partial class PrintDeviceControl
     {
         try
         {
-            _tcpClient = new TcpClient();
+            _networkStream?.Close();
+            _tcpClient?.Close();
+            // A device that never answers ends the read with an IOException after five seconds
+            // instead of holding the lock forever.
+            _tcpClient = new TcpClient { ReceiveTimeout = 5000 };
             _tcpClient.Connect(_address, _port);
 
             if (!_tcpClient.Connected)

@@ -376,7 +376,8 @@ namespace WpfApp
                 .ToList();
             var scale = img.RenderTransform as ScaleTransform ?? new ScaleTransform(1, 1);
             // imgW and imgH include the margin on both sides and are used only for the loop
-            // bounds; the candidate rectangle subtracts it again.
+            // bounds; the candidate rectangle is the image itself, minDistance inside the tested
+            // corner.
             double imgW = img.Width * scale.ScaleX + 2 * minDistance;
             double imgH = img.Height * scale.ScaleY + 2 * minDistance;
             // The scan runs row by row in 10-unit steps from 10 units inside the border and takes
@@ -385,7 +386,7 @@ namespace WpfApp
             {
                 for (double x = borderLeft + offsetX; x + imgW <= borderLeft + borderW; x += step)
                 {
-                    Rect candidateRect = new Rect(x, y, imgW - 2 * minDistance, imgH - 2 * minDistance);
+                    Rect candidateRect = new Rect(x + minDistance, y + minDistance, imgW - 2 * minDistance, imgH - 2 * minDistance);
                     bool intersects = existingRects.Any(exRect => candidateRect.IntersectsWith(exRect));
                     if (!intersects)
                     {
@@ -518,7 +519,7 @@ namespace WpfApp
             foreach (var c in channels) c.Dispose();
 
             // 将原 mask 置成蓝色并 Alpha=255
-            using var mask_blue = ConvertBlue(mask);
+            using var mask_blue = ConvertBlue(maskGray);
             var result = new Mat();
             // Add needs src to be four-channel 8-bit and the same size as mask to match the
             // CV_8UC4 overlay. Addition saturates, so blue (255) over a blacked-out pixel gives
@@ -612,9 +613,9 @@ namespace WpfApp
         }
         private void ApplyImageZoomDelta(double delta)
         {
-            // double.Parse throws on non-numeric combo text, so the text must hold a number with
-            // an optional trailing %.
-            double current = double.Parse(ImgZoomCombo.Text.TrimEnd('%'));
+            // The text must hold a number with an optional trailing %; text that doesn't parse
+            // leaves the zoom unchanged.
+            if (!double.TryParse(ImgZoomCombo.Text.TrimEnd('%'), out double current)) return;
             // Clamping keeps the sum in 10 to 1000, so 1000 plus 10 stays 1000 and 15 minus 10
             // becomes 10.
             double newVal = Math.Clamp(current + delta, 10, 1000);
@@ -629,7 +630,7 @@ namespace WpfApp
         /// </summary>
         private void ApplyImageZoomDelta()
         {
-            double current = double.Parse(ImgZoomCombo.Text.TrimEnd('%'));
+            if (!double.TryParse(ImgZoomCombo.Text.TrimEnd('%'), out double current)) return;
             double newVal = Math.Clamp(current, 10, 1000);
             _isUpdatingZoomText = true;
             ImgZoomCombo.Text = $"{newVal}%";
@@ -902,9 +903,9 @@ namespace WpfApp
                     if (!FindNonOverlappingPosition(td.DesignCanvas, img))
                     {
                         // Running out of space stops the whole import, skipping the rest of the
-                        // files and the canvas resize below.
+                        // files; the canvas is still resized below for those already placed.
                         ShowFailNotification("无法放置图片：画布空间不足");
-                        return;
+                        break;
                     }
 
                     // 第一张图片放入之前，清理当前页签画布中所有 TextBlock（提示文字）
@@ -953,13 +954,18 @@ namespace WpfApp
                 if (folderDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var folder = folderDlg.SelectedPath;
+                    int saved = 0;
                     for (int i = 0; i < images.Count; i++)
                     {
                         // 自动用序号命名
                         var filePath = System.IO.Path.Combine(folder, $"image{i + 1}.tif");
-                        SaveImageToTiff(images[i], filePath);
+                        if (SaveImageToTiff(images[i], filePath))
+                            saved++;
                     }
-                    ShowSuccessNotification($"已保存 {images.Count} 个 TIFF 文件到 {folder}。");
+                    if (saved == images.Count)
+                        ShowSuccessNotification($"已保存 {images.Count} 个 TIFF 文件到 {folder}。");
+                    else
+                        ShowFailNotification($"{images.Count - saved} 个 TIFF 文件保存失败。");
                 }
             }
         }

@@ -72,7 +72,7 @@ namespace WpfApp
                 else
                 {
                     // 未发现实例，启动一个隐藏窗口的 Photoshop
-                    Process proc = Process.Start(new ProcessStartInfo(psPath)
+                    using Process proc = Process.Start(new ProcessStartInfo(psPath)
                     {
                         Arguments = "-NoSplash",
                         UseShellExecute = false,

@@ -160,8 +160,8 @@ namespace WpfApp
 
                 // Mats that are not four-channel go through BGR2BGRA so that the fixed
                 // four-bytes-per-pixel stride matches the data.
-                if (mat.Channels() != 4)
-                    mat = mat.CvtColor(ColorConversionCodes.BGR2BGRA);
+                using var converted = mat.Channels() != 4 ? mat.CvtColor(ColorConversionCodes.BGR2BGRA) : null;
+                mat = converted ?? mat;
 
                 int stride = mat.Cols * 4;
                 byte[] buffer = new byte[mat.Rows * stride];
@@ -454,15 +454,24 @@ namespace WpfApp
                 ImportSettingsWindow dlg;
                 if (files.Length == 1)
                 {
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    bitmap.UriSource = new Uri(files[0]);
-                    bitmap.EndInit();
-                    // The pixel size divided by DPI gives inches, and times 25.4 gives
-                    // millimetres. For example, 3000 px at 300 DPI is 10 inches, or 254 mm.
-                    double w1 = bitmap.PixelWidth / bitmap.DpiX * 25.4;
-                    double h1 = bitmap.PixelHeight / bitmap.DpiY * 25.4;
-                    dlg = new ImportSettingsWindow(w1, h1);
+                    // A file that does not decode as an image is reported and ends the drop.
+                    try
+                    {
+                        var bitmap = new BitmapImage();
+                        bitmap.BeginInit();
+                        bitmap.UriSource = new Uri(files[0]);
+                        bitmap.EndInit();
+                        // The pixel size divided by DPI gives inches, and times 25.4 gives
+                        // millimetres. For example, 3000 px at 300 DPI is 10 inches, or 254 mm.
+                        double w1 = bitmap.PixelWidth / bitmap.DpiX * 25.4;
+                        double h1 = bitmap.PixelHeight / bitmap.DpiY * 25.4;
+                        dlg = new ImportSettingsWindow(w1, h1);
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowFailNotification("导入失败：" + ex.Message);
+                        return;
+                    }
                 }
                 else
                     dlg = new ImportSettingsWindow();
@@ -681,12 +690,13 @@ namespace WpfApp
             {
                 redoState.Images.Add(new ImageState(img));
             }
-            // When the stack is full, one entry is popped and its resources released before the
-            // push, so the count never exceeds MaxUndoRedoStackSize.
+            // When the stack is full, its oldest entry (the last one enumerated) is dropped and its
+            // resources released before the push, so the count never exceeds MaxUndoRedoStackSize.
             if (td.RedoStack.Count >= MaxUndoRedoStackSize)
             {
-                var oldRedo = td.RedoStack.Pop();
+                var oldRedo = td.RedoStack.Last();
                 oldRedo.ReleaseResources();
+                td.RedoStack = new Stack<CanvasState>(td.RedoStack.Reverse().Skip(1));
             }
             td.RedoStack.Push(redoState);
             CanvasState stateToRestore = td.UndoStack.Pop();
@@ -707,8 +717,9 @@ namespace WpfApp
             }
             if (td.UndoStack.Count >= MaxUndoRedoStackSize)
             {
-                var oldUndo = td.UndoStack.Pop();
+                var oldUndo = td.UndoStack.Last();
                 oldUndo.ReleaseResources();
+                td.UndoStack = new Stack<CanvasState>(td.UndoStack.Reverse().Skip(1));
             }
             td.UndoStack.Push(undoState);
             CanvasState stateToRestore = td.RedoStack.Pop();
@@ -757,8 +768,9 @@ namespace WpfApp
             }
             if (td.UndoStack.Count >= MaxUndoRedoStackSize)
             {
-                var oldEntry = td.UndoStack.Pop();
+                var oldEntry = td.UndoStack.Last();
                 oldEntry.ReleaseResources();
+                td.UndoStack = new Stack<CanvasState>(td.UndoStack.Reverse().Skip(1));
             }
             td.UndoStack.Push(state);
             if (clearRedo)
@@ -862,7 +874,7 @@ namespace WpfApp
                             ShowFailNotification("Enhancement failed: Image data size too large (limit 20MB).");
                             return;
                         }
-                        var enhancedImage = await AiHttpClient.EnhanceAsync(src);
+                        var enhancedImage = await AiHttpClient.EnhanceAsync(src, cts.Token);
                         if (enhancedImage != null)
                         {
                             img.Source = enhancedImage;

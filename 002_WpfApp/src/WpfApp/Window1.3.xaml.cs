@@ -73,7 +73,7 @@ namespace WpfApp
             try
             {
                 // A null result is reported as a plain failure, and the image is left untouched.
-                BitmapSource result = await AiHttpClient.RemoveBackgroundAsync(bitmap, modelName);
+                BitmapSource result = await AiHttpClient.RemoveBackgroundAsync(bitmap, modelName, cts.Token);
                 if (result != null)
                 {
                     // The uncropped result is shown first; only the crop option replaces it again
@@ -254,8 +254,8 @@ namespace WpfApp
         private Mat OverlayTexture(Mat src, Mat texture)
         {
             // 确保纹理图像是单通道灰度图
-            if (texture.Channels() != 1)
-                texture = texture.CvtColor(ColorConversionCodes.BGR2GRAY);
+            using var textureGray = texture.Channels() != 1 ? texture.CvtColor(ColorConversionCodes.BGR2GRAY) : null;
+            texture = textureGray ?? texture;
 
             // 将纹理图像转换为浮点型，并归一化到 [0, 1]
             using var textureFloat = new Mat();
@@ -350,11 +350,6 @@ namespace WpfApp
                     return;
                 }
 
-                // The snapshot is taken before the bitmap clone and the placement search. If no
-                // free position is found, the method returns after the state has already been
-                // recorded.
-                RecordState(currentTab, true); // Record state before pasting
-
                 // Cloning again on every paste gives each pasted image its own bitmap, so one copy
                 // can be pasted many times.
                 var bitmap = (_copiedImage.Source as BitmapSource)?.Clone();
@@ -387,6 +382,10 @@ namespace WpfApp
                     // 寻找不重叠的位置
                     if (!FindNonOverlappingPosition(currentTab.DesignCanvas, img))
                         return;
+
+                    // The snapshot is taken only once a free position is found, so a paste that
+                    // places nothing leaves no empty undo step.
+                    RecordState(currentTab, true); // Record state before pasting
 
                     // The image is added only after FindNonOverlappingPosition succeeds, then it
                     // is selected and the canvas is resized to fit it.
@@ -494,7 +493,8 @@ namespace WpfApp
 
             // A single snapshot covers all selected images, taken before any flag is set.
             RecordState(td, true); // 修改前备份
-            foreach (var img in td.SelectedImages)
+            // A copy of the selection is walked, since it may change while a request is awaited.
+            foreach (var img in td.SelectedImages.ToList())
             {
                 if (img.Tag is not Window1.ImageSettings s) continue;
 
@@ -703,9 +703,10 @@ namespace WpfApp
                 if (img.Tag is ImageSettings s)
                 {
                     s.TextureDensity = newDensity;
-                    // The gloss-2 flag is set once density goes above the default 10 or any line
-                    // thickness is stored; it is never cleared here.
-                    if (newDensity > 10 || s.TextureLineThickness > 0)
+                    // The gloss-2 flag is set once density goes above the default 10 or a line
+                    // thickness above the slider's 0 (stored as 1) is stored; it is never cleared
+                    // here.
+                    if (newDensity > 10 || s.TextureLineThickness > 1)
                     {
                         s.TextureAddGloss2 = true;
                     }
@@ -715,7 +716,7 @@ namespace WpfApp
             var panel = EffectOptionsPanel.Content as StackPanel;
             if (panel != null)
             {
-                var addGlossCheckBox = (panel.Children[4] as StackPanel)?.Children[1] as ToggleButton;
+                var addGlossCheckBox = (panel.Children[4] as StackPanel)?.Children[3] as ToggleButton;
                 if (addGlossCheckBox != null && newDensity > 10)
                     addGlossCheckBox.IsChecked = true;
             }
@@ -778,7 +779,7 @@ namespace WpfApp
                 if (img.Tag is ImageSettings s)
                 {
                     s.TextureLineThickness = newThickness;
-                    if (newThickness > 0 || s.TextureDensity > 10)
+                    if (newThickness > 1 || s.TextureDensity > 10)
                     {
                         s.TextureAddGloss2 = true;
                     }
@@ -788,8 +789,8 @@ namespace WpfApp
             var panel = EffectOptionsPanel.Content as StackPanel;
             if (panel != null)
             {
-                var addGlossCheckBox = (panel.Children[4] as StackPanel)?.Children[1] as ToggleButton;
-                if (addGlossCheckBox != null && newThickness > 0)
+                var addGlossCheckBox = (panel.Children[4] as StackPanel)?.Children[3] as ToggleButton;
+                if (addGlossCheckBox != null && newThickness > 1)
                     addGlossCheckBox.IsChecked = true;
             }
 

@@ -237,7 +237,8 @@ namespace WpfApp
             if (sp == null) return;
 
             // 处理选中的图像
-            foreach (var selectedImage in td.SelectedImages)
+            // A copy of the selection is walked, since it may change while a request is awaited.
+            foreach (var selectedImage in td.SelectedImages.ToList())
             {
                 // Upscale Effect
                 if (RbUpscale.IsChecked == true)

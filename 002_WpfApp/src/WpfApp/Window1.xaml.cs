@@ -249,7 +249,7 @@ namespace WpfApp
 
         /// <summary>
         /// Saves the canvas size first, then recursively deletes the temp folder under the
-        /// executing assembly's directory.
+        /// executing assembly's directory; a file still open there leaves the folder in place.
         /// </summary>
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
@@ -267,7 +267,13 @@ namespace WpfApp
             // 如果文件夹存在就删除
             if (Directory.Exists(tempPath))
             {
-                Directory.Delete(tempPath, true);
+                try
+                {
+                    Directory.Delete(tempPath, true);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
 
@@ -290,7 +296,7 @@ namespace WpfApp
             // A cancelled or closed file dialog returns null or false and ends the import.
             if (!(dlg.ShowDialog() ?? false)) return;
 
-            // Any exception, such as an unreadable image, ends the import silently.
+            // Any exception, such as an unreadable image, ends the import with a notification.
             try
             {
                 string[] files = dlg.FileNames;
@@ -326,8 +332,9 @@ namespace WpfApp
                                       win.LockWidth, win.WidthMm,
                                       win.LockHeight, win.HeightMm);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ShowFailNotification("导入失败：" + ex.Message);
             }
         }
 
