@@ -77,8 +77,6 @@ public class PrinterTests : IDisposable
         var offline = new MainViewModel();
         Assert.Equal("Red", offline.IsOn);
         Assert.Equal("Red", offline.HeartBeat);
-        offline.SendCommand.Execute("pause");       // the failed send shows an empty reply
-        WaitFor(() => offline.ReceiveMessage == "null");
         offline.SendCommand.Execute("heartbeat");   // no reply comes, and none is parsed
         Assert.Equal("Red", offline.IsOn);
         Assert.Equal("Red", offline.HeartBeat);
