@@ -1,6 +1,0 @@
-namespace WpfApp
-{
-    public partial class Photoshop
-    {
-    }
-}
