@@ -1,7 +1,7 @@
 /*
  * Converts an RGB image into print-ready TIFFs and builds masks for the white and gloss layers.
  * ConvertImageRgbToCmyk flattens the image onto white and maps it through two ICC profiles into a
- * 4-sample CMYK TIFF. GenerateSpotTiffTest writes that CMYK to a temporary file, reads it back,
+ * 4-sample CMYK TIFF. GenerateSpotTiff writes that CMYK to a temporary file, reads it back,
  * scales it by transparency, and appends one or two white-ink samples. SaveTiffWithSpotAndAlpha
  * then writes the result as a separated TIFF with named inks. The OpenCV methods return Mat masks:
  * an edge band from Lab distance to white, which is also kept in the shared outdata, and regions
@@ -80,7 +80,7 @@ public class WhiteTIFF
                             tiff.SetField(TiffTag.IMAGEWIDTH, new object[] { width });
                             tiff.SetField(TiffTag.IMAGELENGTH, new object[] { height });
                             // Four interleaved 8-bit samples with SEPARATED photometric mark the
-                            // pixels as C,M,Y,K ink values; GenerateSpotTiffTest depends on this
+                            // pixels as C,M,Y,K ink values; GenerateSpotTiff depends on this
                             // exact uncompressed, contiguous layout when it reads the scanlines
                             // back.
                             tiff.SetField(TiffTag.SAMPLESPERPIXEL, new object[] { 4 });
@@ -139,7 +139,7 @@ public class WhiteTIFF
     /// keeps it whole, 30 keeps 70%. A supplied alphaChannel replaces the bitmap's alpha and is
     /// read as width*height row-major bytes.
     /// </summary>
-    public static void GenerateSpotTiffTest(string inputPath, string WhiteinputPath, string WhiteinputPath2, string outputPath, double TextureOpacity = 0.0, double TextureOpacity2 = 30.0, byte[] alphaChannel = null)
+    public static void GenerateSpotTiff(string inputPath, string WhiteinputPath, string WhiteinputPath2, string outputPath, double TextureOpacity = 0.0, double TextureOpacity2 = 30.0, byte[] alphaChannel = null)
     {
         if (string.IsNullOrEmpty(inputPath))
             throw new ArgumentNullException(nameof(inputPath));
@@ -596,7 +596,7 @@ public class WhiteTIFF
 
     /// <summary>
     /// Writes an uncompressed single-channel 8-bit TIFF from the average of R, G and B, with white
-    /// as 255 and black as 0. Unlike the white channels in GenerateSpotTiffTest, the value is not
+    /// as 255 and black as 0. Unlike the white channels in GenerateSpotTiff, the value is not
     /// inverted, and no resolution is written.
     /// </summary>
     public static void GenerateGrayTiff(string WhiteinputPath, string outputPath)
@@ -724,7 +724,7 @@ public class WhiteTIFF
     /// or not it is connected to it, and returns the inverted mask. Unlike GenerateGlossMask, it
     /// rejects empty images and seeds outside the image.
     /// </summary>
-    public static Mat GenerateGlossMask2(Mat src, OpenCvSharp.Point seed, double tolerance)
+    public static Mat GenerateGlossMaskByColor(Mat src, OpenCvSharp.Point seed, double tolerance)
     {
         if (src.Empty())
             throw new ArgumentException("源图像为空");

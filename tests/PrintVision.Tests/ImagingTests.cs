@@ -120,7 +120,7 @@ public class ImagingTests : IDisposable
         using (var tif = Tiff.Open(baseCmyk, "r")) cmyk = TiffPixels(tif, out _);
 
         string one = Path.Combine(_dir, "one.tif");
-        WhiteTIFF.GenerateSpotTiffTest(input, white1, null, one, TextureOpacity: 20);
+        WhiteTIFF.GenerateSpotTiff(input, white1, null, one, TextureOpacity: 20);
         using (var tif = Tiff.Open(one, "r"))
         {
             byte[] px = TiffPixels(tif, out int samples);
@@ -139,7 +139,7 @@ public class ImagingTests : IDisposable
         }
 
         string two = Path.Combine(_dir, "two.tif");
-        WhiteTIFF.GenerateSpotTiffTest(input, white1, white2, two);
+        WhiteTIFF.GenerateSpotTiff(input, white1, white2, two);
         using (var tif = Tiff.Open(two, "r"))
         {
             byte[] px = TiffPixels(tif, out int samples);
@@ -150,7 +150,7 @@ public class ImagingTests : IDisposable
         }
 
         string small = Png("small.png", 2, 1, (x, y) => Color.White);
-        Assert.Throws<Exception>(() => WhiteTIFF.GenerateSpotTiffTest(input, small, null, Path.Combine(_dir, "bad.tif")));
+        Assert.Throws<Exception>(() => WhiteTIFF.GenerateSpotTiff(input, small, null, Path.Combine(_dir, "bad.tif")));
     }
 
     [Fact]
@@ -198,12 +198,12 @@ public class ImagingTests : IDisposable
         Assert.Equal(255, connected.At<byte>(8, 45));    // same colour, not connected
         Assert.Equal(255, connected.At<byte>(30, 30));
 
-        Mat every = WhiteTIFF.GenerateGlossMask2(src, seed, 10);
+        Mat every = WhiteTIFF.GenerateGlossMaskByColor(src, seed, 10);
         Assert.Equal(0, every.At<byte>(8, 8));
         Assert.Equal(0, every.At<byte>(8, 45));
         Assert.Equal(255, every.At<byte>(30, 30));
 
-        Assert.Throws<ArgumentException>(() => WhiteTIFF.GenerateGlossMask2(src, new OpenCvSharp.Point(60, 0), 10));
+        Assert.Throws<ArgumentException>(() => WhiteTIFF.GenerateGlossMaskByColor(src, new OpenCvSharp.Point(60, 0), 10));
     }
 
     // Sample s of pixel i is value(s, i), by default 10 * s + i.

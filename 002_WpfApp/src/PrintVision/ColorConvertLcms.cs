@@ -102,7 +102,7 @@ namespace PrintVision
             // source is read directly; any other format is first drawn onto a 24-bit bitmap.
             if (bmp.PixelFormat == PixelFormat.Format24bppRgb)
             {
-                return ExtractRgbBytes2(bmp);
+                return Extract24bppRgbBytes(bmp);
             }
             else
             {
@@ -166,7 +166,7 @@ namespace PrintVision
         /// Same packing as the other branch of ExtractRgbBytes, but reading the bitmap's own
         /// pixels; UnlockBits sits in finally so an exception leaves the bitmap unlocked.
         /// </summary>
-        private static byte[] ExtractRgbBytes2(Bitmap bmp)
+        private static byte[] Extract24bppRgbBytes(Bitmap bmp)
         {
             int width = bmp.Width;
             int height = bmp.Height;

@@ -285,7 +285,7 @@ namespace WpfApp
         /// CreateDimensionPanel, but gives the arrows default styling and puts no gap before the
         /// unit label.
         /// </summary>
-        private DimensionUI CreateDimensionPanel2(string label, double? initial)
+        private DimensionUI CreatePlainDimensionPanel(string label, double? initial)
         {
             var pan = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 5, 0, 0) };
             var check = new CheckBox { Content = label, VerticalAlignment = VerticalAlignment.Center };

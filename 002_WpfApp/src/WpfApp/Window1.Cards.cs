@@ -142,7 +142,7 @@ namespace WpfApp
             ((Slider)whiteInkOpacityPanel.Children[0]).ValueChanged += TextureOpacitySlider_ValueChanged;
 
             StackPanel glossOpacityPanel = CreateSliderWithValue(0, 100, 30, 200);
-            ((Slider)glossOpacityPanel.Children[0]).ValueChanged += TextureOpacitySlider2_ValueChanged;
+            ((Slider)glossOpacityPanel.Children[0]).ValueChanged += GlossOpacitySlider_ValueChanged;
 
             var glossRow = new StackPanel { Orientation = Orientation.Horizontal };
             glossRow.Margin = new Thickness(0, 6, 0, 0);

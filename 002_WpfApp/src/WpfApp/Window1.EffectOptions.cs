@@ -334,7 +334,7 @@ namespace WpfApp
         /// returns a horizontal StackPanel with the Slider at child 0 and the value box border at
         /// child 1, which the positional slider lookups rely on.
         /// </summary>
-        private StackPanel CreateSliderWithValue2(double min, double max, double value, double width = 200)
+        private StackPanel CreatePlainSliderWithValue(double min, double max, double value, double width = 200)
         {
             Slider slider = new Slider
             {
@@ -459,8 +459,8 @@ namespace WpfApp
 
 
         /// <summary>
-        /// Themed variant of CreateSliderWithValue2 with the same child layout, so the positional
-        /// lookups in the check handlers work with either one.
+        /// Themed variant of CreatePlainSliderWithValue with the same child layout, so the
+        /// positional lookups in the check handlers work with either one.
         /// </summary>
         private StackPanel CreateSliderWithValue(double min, double max, double value, double width = 200)
         {

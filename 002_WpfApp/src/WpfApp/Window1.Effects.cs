@@ -594,7 +594,7 @@ namespace WpfApp
         /// Same pattern as the texture opacity handler, but it drives GlossOpacity and
         /// TextureAddGloss2, whose toggle is child 3 of panel child 4.
         /// </summary>
-        private void TextureOpacitySlider2_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void GlossOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             var td = GetCurrentTabData();
             if (td == null || td.SelectedImages.Count == 0)

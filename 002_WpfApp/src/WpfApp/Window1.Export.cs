@@ -313,11 +313,11 @@ namespace WpfApp
                                     bmp.Save(addPath, System.Drawing.Imaging.ImageFormat.Png);
                                 }
                             }
-                            WhiteTIFF.GenerateSpotTiffTest(baseName, texturePath, addPath, outputPath, tOpac, gOpac, alphaData);
+                            WhiteTIFF.GenerateSpotTiff(baseName, texturePath, addPath, outputPath, tOpac, gOpac, alphaData);
                         }
                         else
                         {
-                            WhiteTIFF.GenerateSpotTiffTest(baseName, texturePath, glossPath, outputPath, tOpac, gOpac, alphaData);
+                            WhiteTIFF.GenerateSpotTiff(baseName, texturePath, glossPath, outputPath, tOpac, gOpac, alphaData);
                         }
                     }
                     else if (settings.TexturePreview != null &&
@@ -325,20 +325,20 @@ namespace WpfApp
                     {
                         if (settings.OilPainting)
                         {
-                            WhiteTIFF.GenerateSpotTiffTest(baseName, texturePath, texturePath,
+                            WhiteTIFF.GenerateSpotTiff(baseName, texturePath, texturePath,
                            outputPath, tOpac, gOpac, alphaData);
 
                         }
                         else if (settings.TextureAddGloss2)
                         {
                             TextureAddGloss2Fun();
-                            WhiteTIFF.GenerateSpotTiffTest(baseName, texturePath, blackPath,
+                            WhiteTIFF.GenerateSpotTiff(baseName, texturePath, blackPath,
                               outputPath, tOpac, gOpac, alphaData);
 
                         }
                         else
                         {
-                            WhiteTIFF.GenerateSpotTiffTest(baseName, texturePath, null,
+                            WhiteTIFF.GenerateSpotTiff(baseName, texturePath, null,
                             outputPath, tOpac, 30, alphaData);
 
                         }
@@ -347,7 +347,7 @@ namespace WpfApp
                         settings.GlossMask != null && settings.GlossAdd)
                     {
                         TextureAddGloss2Fun();
-                        WhiteTIFF.GenerateSpotTiffTest(baseName, blackPath, glossPath,
+                        WhiteTIFF.GenerateSpotTiff(baseName, blackPath, glossPath,
                               outputPath, tOpac, gOpac, alphaData);
                     }
                     else
@@ -359,7 +359,7 @@ namespace WpfApp
                         if (settings.OilPainting || settings.TextureAddGloss2)
                         {
                             TextureAddGloss2Fun();
-                            WhiteTIFF.GenerateSpotTiffTest(baseName, blackPath, settings.TextureAddGloss2 ? blackPath : null,
+                            WhiteTIFF.GenerateSpotTiff(baseName, blackPath, settings.TextureAddGloss2 ? blackPath : null,
                               outputPath, tOpac, gOpac, alphaData);
                         }
                         else

@@ -435,7 +435,7 @@ namespace WpfApp
                             autoReduce = toggle.IsChecked == true;
                         }
                         using (Mat m = autoReduce
-                            ? WhiteTIFF.GenerateGlossMask2(origMat, seed, delta)
+                            ? WhiteTIFF.GenerateGlossMaskByColor(origMat, seed, delta)
                             : WhiteTIFF.GenerateGlossMask(origMat, seed, delta))
                         {
                             // Cloned because m is disposed when its using block ends, while
