@@ -510,17 +510,17 @@ public class WhiteTIFF
     // 核心提取算法：生成白墨通道边缘掩膜
     // 先按与白色的 Lab 距离生成二值掩膜，再经形态学腐蚀，取两者之差得到边缘。
     // ==========================================
-    public static Mat GenerateWhiteChannel(Mat src, double text1, double text2)
+    public static Mat GenerateWhiteChannel(Mat src, double gradMax, double kernelSize)
     {
-        // text1 is the Lab distance from white at which the mask ends and must be positive; text2
-        // is the erosion kernel size and is raised to at least 1.
-        if (text1 <= 0)
+        // gradMax is the Lab distance from white at which the mask ends and must be positive;
+        // kernelSize is the erosion kernel size and is raised to at least 1.
+        if (gradMax <= 0)
         {
-            text1 = 1;
+            gradMax = 1;
         }
-        if (text2 < 1)
+        if (kernelSize < 1)
         {
-            text2 = 1;
+            kernelSize = 1;
         }
         // 1. 色彩空间变换与特征计算 (提取 sqrt((L-255)^2 + (a-128)^2 + (b-128)^2))
         Mat lab = new Mat();
@@ -552,10 +552,9 @@ public class WhiteTIFF
         Cv2.Sqrt(distSq, euclidean);
 
         // 2. 归一化并计算补集 [梯度阵]
-        double gradMax = text1;
         Mat normalized = new Mat();
-        // Dividing by text1 and taking 1 minus the result maps distance 0 to 1 and distance text1
-        // to 0. Anything farther away goes negative.
+        // Dividing by gradMax and taking 1 minus the result maps distance 0 to 1 and distance
+        // gradMax to 0. Anything farther away goes negative.
         Cv2.Divide(euclidean, new Scalar(gradMax), normalized);
 
         Mat oneMat = new Mat(euclidean.Rows, euclidean.Cols, MatType.CV_32F, Scalar.All(1.0));
@@ -564,9 +563,9 @@ public class WhiteTIFF
         // 3. 调制成 [0, 255] 灰度掩膜并限制边界
         Mat maskRaw = new Mat();
         Cv2.Multiply(normalized, new Scalar(255), maskRaw);
-        // ConvertTo rounds and saturates, so negative values become 0. With text1 20, distance 10
-        // gives 0.5*255 = 127.5, stored as 128, while distance 25 goes negative and gives 0. Max
-        // and Min then leave the values unchanged.
+        // ConvertTo rounds and saturates, so negative values become 0. With gradMax 20, distance
+        // 10 gives 0.5*255 = 127.5, stored as 128, while distance 25 goes negative and gives 0.
+        // Max and Min then leave the values unchanged.
         maskRaw.ConvertTo(maskRaw, MatType.CV_8UC1);
         Cv2.Max(maskRaw, 0, maskRaw);
         Cv2.Min(maskRaw, 255, maskRaw);
@@ -574,24 +573,24 @@ public class WhiteTIFF
         // 4. 非线性硬拦截截断掩膜边界
         Mat maskInitial = new Mat();
         // Any non-zero value becomes 255, so the mask covers pixels closer to white than about
-        // text1; a pixel survives only if its scaled value rounds to at least 1.
+        // gradMax; a pixel survives only if its scaled value rounds to at least 1.
         Cv2.Threshold(maskRaw, maskInitial, 0, 255, ThresholdTypes.Binary);
 
         // 5. 形态学腐蚀，并取原掩膜与腐蚀结果之差（边缘）
         Mat maskOut = new Mat();
         // Subtracting the eroded mask leaves a band along the inner edge of each region, and the
-        // band widens as text2 grows. text2 of 1 gives a 1x1 kernel, no erosion and an empty
-        // result.
-        Mat closekernel = Cv2.GetStructuringElement(MorphShapes.Ellipse, new OpenCvSharp.Size(text2, text2));
+        // band widens as kernelSize grows. kernelSize of 1 gives a 1x1 kernel, no erosion and an
+        // empty result.
+        Mat closekernel = Cv2.GetStructuringElement(MorphShapes.Ellipse, new OpenCvSharp.Size(kernelSize, kernelSize));
         Cv2.Erode(maskInitial, maskOut, closekernel, null, 1, BorderTypes.Constant, null);
-        Mat temp = new Mat();
+        Mat edgeMask = new Mat();
 
-        Cv2.Subtract(maskInitial, maskOut, temp);
+        Cv2.Subtract(maskInitial, maskOut, edgeMask);
 
         // The same Mat is stored in outdata and returned, so a change made through either
         // reference shows in both.
-        outdata = temp;
-        return temp;
+        outdata = edgeMask;
+        return edgeMask;
     }
 
     /// <summary>

@@ -147,11 +147,11 @@ public partial class PrintDeviceControl
     }
 
     // 发送请求
-    public bool SendMessage(Request request, out string object1)
+    public bool SendMessage(Request request, out string response)
     {
-        // object1 stays null on every false return, so callers must check the result before they
+        // response stays null on every false return, so callers must check the result before they
         // parse it.
-        object1 = null;
+        response = null;
         if (_networkStream is null)
         {
             return false;
@@ -205,12 +205,12 @@ public partial class PrintDeviceControl
                 byte[] dataBuffer = ReadData(responseHeader.uiDataLen);
                 string jsonResponse = Encoding.UTF8.GetString(dataBuffer);
                 Console.WriteLine("接收到数据：" + jsonResponse);
-                object1 = jsonResponse;
+                response = jsonResponse;
                 return true;
             }
             catch (Exception ex)
             {
-                // Any I/O, serialization or framing exception becomes a false result with object1
+                // Any I/O, serialization or framing exception becomes a false result with response
                 // left null.
                 return false;
             }

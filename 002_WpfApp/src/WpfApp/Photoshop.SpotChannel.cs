@@ -33,7 +33,7 @@ namespace WpfApp
             dynamic docSpot = null;  // 用于承载专色灰度的文档
             // Stays null until the units are read, so the finally block restores them only after
             // they have been changed.
-            dynamic psStates = null;  // 原标尺单位（用于恢复）
+            dynamic oldRulerUnits = null;  // 原标尺单位（用于恢复）
             try
             {
                 docMain = psApp.Open(CMYKPath);
@@ -66,7 +66,7 @@ namespace WpfApp
                 }
                 // 3、灰度图大小必须要和主图一样大小(需要保存原始的图片格式)
                 // 设置为像素
-                psStates = psApp.Preferences.RulerUnits;
+                oldRulerUnits = psApp.Preferences.RulerUnits;
                 // With pixel units, Width and Height compare in pixels and ResizeImage takes pixel
                 // values.
                 psApp.Preferences.RulerUnits = 1; //设置单位为像素
@@ -165,8 +165,8 @@ namespace WpfApp
                 // ----- 恢复单位 -----
                 try
                 {
-                    if (psStates != null)
-                        psApp.Preferences.RulerUnits = psStates;
+                    if (oldRulerUnits != null)
+                        psApp.Preferences.RulerUnits = oldRulerUnits;
                 }
                 catch { }
             }

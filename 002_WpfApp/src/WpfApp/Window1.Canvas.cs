@@ -686,11 +686,11 @@ namespace WpfApp
 
             double zoom = td.Zoom;
             var scroll = td.ScrollViewer;
-            var whiteBorders = td.DesignCanvas.Children.OfType<Border>().FirstOrDefault(b => b.Background == Brushes.White);
+            var whiteBorder = td.DesignCanvas.Children.OfType<Border>().FirstOrDefault(b => b.Background == Brushes.White);
             // Ticks are counted from the white border's corner so 0 on the ruler matches the
             // design origin; without the border the canvas origin is used.
-            double borderLeft = whiteBorders != null ? Canvas.GetLeft(whiteBorders) : 0;
-            double borderTop = whiteBorders != null ? Canvas.GetTop(whiteBorders) : 0;
+            double borderLeft = whiteBorder != null ? Canvas.GetLeft(whiteBorder) : 0;
+            double borderTop = whiteBorder != null ? Canvas.GetTop(whiteBorder) : 0;
             if (double.IsNaN(borderLeft)) borderLeft = 0;
             if (double.IsNaN(borderTop)) borderTop = 0;
 
@@ -866,10 +866,8 @@ namespace WpfApp
                     else
                     {
                         // 缩放设置时，先用指定的 mm 值或原始值
-                        double wmm = widthMm ?? (pxW / dpiX) * 25.4;
-                        double hmm = heightMm ?? (pxH / dpiY) * 25.4;
-                        defW = wmm;
-                        defH = hmm;
+                        defW = widthMm ?? (pxW / dpiX) * 25.4;
+                        defH = heightMm ?? (pxH / dpiY) * 25.4;
 
                         // 保持比例
                         if (lockWidth && !lockHeight && widthMm.HasValue)

@@ -137,9 +137,9 @@ namespace WpfApp
 
             bool isChecked = chk?.IsChecked == true;
 
-            foreach (var immage in tab.SelectedImages)
+            foreach (var img in tab.SelectedImages)
             {
-                if (immage.Tag is not ImageSettings settings)
+                if (img.Tag is not ImageSettings settings)
                     continue;
 
                 settings.GlossAdd = isChecked;
@@ -172,9 +172,9 @@ namespace WpfApp
 
             bool isChecked = chk?.IsChecked == true;
 
-            foreach (var immage in tab.SelectedImages)
+            foreach (var img in tab.SelectedImages)
             {
-                if (immage.Tag is not ImageSettings settings)
+                if (img.Tag is not ImageSettings settings)
                     continue;
 
                 settings.GlossContinuous = isChecked;
@@ -287,9 +287,9 @@ namespace WpfApp
             if (td?.SelectedImages == null)
                 return;
 
-            foreach (var immage in td.SelectedImages)
+            foreach (var img in td.SelectedImages)
             {
-                if (immage.Tag is not ImageSettings settings || settings.OriginalSource == null)
+                if (img.Tag is not ImageSettings settings || settings.OriginalSource == null)
                     continue;
 
                 using var originalMat = BitmapSourceToMat(settings.OriginalSource);
@@ -322,7 +322,7 @@ namespace WpfApp
 
                 // The using declarations dispose both Mats at the end of each pass, after the
                 // conversion has run.
-                immage.Source = MatToBitmapSource(displayMat);
+                img.Source = MatToBitmapSource(displayMat);
             }
 
             // One forced collection runs after all selected images are redrawn, not once per

@@ -637,7 +637,7 @@ namespace WpfApp
             if (panel == null) return;
 
             // 默认值
-            double density = 10, lineThickness = 0, opacity = 30, glossOpacity1 = 30, glossOpacity2 = 32;
+            double density = 10, lineThickness = 0, opacity = 30, glossOpacity = 30, glossColorDifference = 32;
             bool texAdd1 = false, texAdd2 = true, texOils = true, glossAdd = false, continuous = false;
 
             // 若只选中一张图片，读条目里的真实参数
@@ -650,8 +650,8 @@ namespace WpfApp
                     // stored 3 appears as slider value 2, and the render handler adds 1 back.
                     lineThickness = s.TextureLineThickness - 1; // 0 起步
                     opacity = s.TextureOpacity;
-                    glossOpacity1 = s.GlossOpacity;
-                    glossOpacity2 = s.GlossColorDifference;
+                    glossOpacity = s.GlossOpacity;
+                    glossColorDifference = s.GlossColorDifference;
                     texAdd1 = s.TextureAddGloss;
                     texAdd2 = s.TextureAddGloss2;
                     glossAdd = s.GlossAdd;
@@ -668,9 +668,9 @@ namespace WpfApp
                 if (panel.Children[1] is StackPanel densityPanel) (densityPanel.Children[0] as Slider)!.Value = density;
                 if (panel.Children[3] is StackPanel thicknessPanel) (thicknessPanel.Children[0] as Slider)!.Value = lineThickness;
                 if (panel.Children[9] is StackPanel opacityPanel) (opacityPanel.Children[0] as Slider)!.Value = opacity;
-                if (panel.Children[6] is StackPanel glossOpacityPanel) (glossOpacityPanel.Children[0] as Slider)!.Value = glossOpacity1;
+                if (panel.Children[6] is StackPanel glossOpacityPanel) (glossOpacityPanel.Children[0] as Slider)!.Value = glossOpacity;
                 ((panel.Children[4] as StackPanel)?.Children[1] as ToggleButton)!.IsChecked = texAdd1;
-                (((panel.Children[4] as StackPanel))?.Children[3] as ToggleButton)!.IsChecked = texAdd2;
+                ((panel.Children[4] as StackPanel)?.Children[3] as ToggleButton)!.IsChecked = texAdd2;
                 if (panel.Children[7] is StackPanel oilPanel) (oilPanel.Children[1] as ToggleButton)!.IsChecked = texOils;
             }
             else if (RbGloss.IsChecked == true)
@@ -680,7 +680,7 @@ namespace WpfApp
                 var cardPanel = panel.Children[2] as StackPanel;
                 ((cardPanel.Children[0] as StackPanel)?.Children[1] as ToggleButton)!.IsChecked = glossAdd;
                 ((cardPanel.Children[1] as StackPanel)?.Children[1] as ToggleButton)!.IsChecked = continuous;
-                if (panel.Children[1] is StackPanel colorDiffPanel) (colorDiffPanel.Children[0] as Slider)!.Value = glossOpacity2; // 光油色差
+                if (panel.Children[1] is StackPanel colorDiffPanel) (colorDiffPanel.Children[0] as Slider)!.Value = glossColorDifference; // 光油色差
                 // Mirrors the loaded gloss state into _isGlossAddChecked.
                 _isGlossAddChecked = glossAdd;
             }

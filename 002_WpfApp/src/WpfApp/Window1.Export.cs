@@ -279,7 +279,7 @@ namespace WpfApp
                     double gOpac = settings.OilPainting ? settings.GlossOpacity : 30;
                     // Writes black.png, an all-black image the size of the original at the same
                     // DPI. It runs only in the branches that pass blackPath as a layer.
-                    Action TextureAddGloss2Fun = () =>
+                    Action writeBlackLayer = () =>
                     {
                         using (var blackBmp = new Bitmap(currentSize.Width, currentSize.Height))
                         {
@@ -331,7 +331,7 @@ namespace WpfApp
                         }
                         else if (settings.TextureAddGloss2)
                         {
-                            TextureAddGloss2Fun();
+                            writeBlackLayer();
                             WhiteTIFF.GenerateSpotTiff(baseName, texturePath, blackPath,
                               outputPath, tOpac, gOpac, alphaData);
 
@@ -346,7 +346,7 @@ namespace WpfApp
                     else if (settings.TexturePreview == null &&
                         settings.GlossMask != null && settings.GlossAdd)
                     {
-                        TextureAddGloss2Fun();
+                        writeBlackLayer();
                         WhiteTIFF.GenerateSpotTiff(baseName, blackPath, glossPath,
                               outputPath, tOpac, gOpac, alphaData);
                     }
@@ -358,7 +358,7 @@ namespace WpfApp
                         // are discarded.
                         if (settings.OilPainting || settings.TextureAddGloss2)
                         {
-                            TextureAddGloss2Fun();
+                            writeBlackLayer();
                             WhiteTIFF.GenerateSpotTiff(baseName, blackPath, settings.TextureAddGloss2 ? blackPath : null,
                               outputPath, tOpac, gOpac, alphaData);
                         }
@@ -463,9 +463,9 @@ namespace WpfApp
                         bitmap.EndInit();
                         // The pixel size divided by DPI gives inches, and times 25.4 gives
                         // millimetres. For example, 3000 px at 300 DPI is 10 inches, or 254 mm.
-                        double w1 = bitmap.PixelWidth / bitmap.DpiX * 25.4;
-                        double h1 = bitmap.PixelHeight / bitmap.DpiY * 25.4;
-                        dlg = new ImportSettingsWindow(w1, h1);
+                        double widthMm = bitmap.PixelWidth / bitmap.DpiX * 25.4;
+                        double heightMm = bitmap.PixelHeight / bitmap.DpiY * 25.4;
+                        dlg = new ImportSettingsWindow(widthMm, heightMm);
                     }
                     catch (Exception ex)
                     {
