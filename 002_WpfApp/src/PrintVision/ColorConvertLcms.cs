@@ -41,7 +41,7 @@ namespace PrintVision
             BitmapData bmpData = image.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             using (Profile inProfile = Profile.Open(inputIccPath, "r"))
             using (Profile outProfile = Profile.Open(outputCmykIccPath, "r"))
-            using (var transform = Transform.Create(inProfile, Cms.TYPE_RGB_8, outProfile, Cms.TYPE_CMYK_8, 0, 0))
+            using (var transform = Transform.Create(inProfile, Cms.TYPE_RGB_8, outProfile, Cms.TYPE_CMYK_8, Intent.Perceptual, CmsFlags.None))
             using (var tiff = Tiff.Open(outputTiffPath, "w"))
             {
                 // Set TIFF tags
@@ -54,9 +54,9 @@ namespace PrintVision
                 // combination the spot channel generator's check requires.
                 tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
                 tiff.SetField(TiffTag.COMPRESSION, Compression.LZW);
-                // Unit 2 is inches in the TIFF standard. No X or Y resolution is set, so the spot
-                // channel generator writes no resolution block for files made here.
-                tiff.SetField(TiffTag.RESOLUTIONUNIT, 2);
+                // No X or Y resolution is set, so the spot channel generator writes no resolution
+                // block for files made here.
+                tiff.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
 
                 // Embed CMYK ICC profile
                 byte[] cmykIcc = File.ReadAllBytes(outputCmykIccPath);
@@ -239,7 +239,7 @@ namespace PrintVision
 
             // 行/条带设置
             tiff.SetField(TiffTag.ROWSPERSTRIP, height);
-            tiff.SetField(TiffTag.RESOLUTIONUNIT, 2);
+            tiff.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
 
             // 分辨率 DPI（可调整）
             tiff.SetField(TiffTag.XRESOLUTION, 300.0);

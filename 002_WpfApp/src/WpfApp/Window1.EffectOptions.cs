@@ -597,10 +597,10 @@ namespace WpfApp
             {
                 Background = Brushes.Transparent,
                 BorderBrush = isChecked ? Brushes.White : new SolidColorBrush(Color.FromArgb(255, 66, 66, 66)),
-                BorderThickness = new Thickness(2), // 👈 always 2px
+                BorderThickness = new Thickness(2), // always 2px
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(10, 8, 10, 8),
-                Margin = new Thickness(0, 0, MinImageDistance, 0),
+                Margin = new Thickness(0, 0, 20, 0),
                 Width = 145,
                 Height = 35,
                 Tag = qualityName

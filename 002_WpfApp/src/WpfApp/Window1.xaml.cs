@@ -191,7 +191,7 @@ namespace WpfApp
             this.Closing += tcpUploader.OnWindowClosing;
 
             //设置文档视图
-            this.MaxHeight = this.MaxHeight + MinImageDistance;
+            this.MaxHeight = this.MaxHeight + 20;
             this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, Copy_Executed, Copy_CanExecute));
             this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, Paste_Executed, Paste_CanExecute));
             this.CommandBindings.Add(new CommandBinding(ApplicationCommands.SelectAll, SelectAll_Executed, SelectAll_CanExecute));
