@@ -128,7 +128,7 @@ namespace WpfApp
                 dynamic tiffOpts = Activator.CreateInstance(Type.GetTypeFromProgID("Photoshop.TiffSaveOptions"));
                 // Keeping alpha channels is what writes the spot channel into the TIFF, and
                 // turning Layers off writes a flattened image.
-                tiffOpts.AlphaChannels = true;   // ⭐ 保留全部 Alpha 通道
+                tiffOpts.AlphaChannels = true;   // 保留全部 Alpha 通道
                 tiffOpts.Layers = false;
                 // 颜色设置
                 tiffOpts.EmbedColorProfile = true;
@@ -145,7 +145,7 @@ namespace WpfApp
             finally
             {
                 // ------------------------------------------------------------
-                // ⭐ 结束阶段（必须恢复所有状态）
+                // 结束阶段（必须恢复所有状态）
                 // ------------------------------------------------------------
                 // ----- 关闭灰度图文档（不要保存） -----
                 try

@@ -133,7 +133,7 @@ namespace WpfApp
             var tab = GetCurrentTabData();
             if (tab == null || tab.SelectedImages.Count == 0) return;
 
-            RecordState(tab, true); // ✅ Track changes per click
+            RecordState(tab, true); // Track changes per click
 
             bool isChecked = chk?.IsChecked == true;
 
@@ -168,7 +168,7 @@ namespace WpfApp
             var tab = GetCurrentTabData();
             if (tab == null || tab.SelectedImages.Count == 0) return;
 
-            RecordState(tab, true); // ✅ Track changes per click
+            RecordState(tab, true); // Track changes per click
 
             bool isChecked = chk?.IsChecked == true;
 
@@ -219,7 +219,7 @@ namespace WpfApp
                             Slider oilOpacitySlider = oilOpacityPanel.Children[0] as Slider;
                             if (oilOpacitySlider != null)
                             {
-                                oilOpacitySlider.Value = 0; // 👈 reset slider UI
+                                oilOpacitySlider.Value = 0; // reset slider UI
                             }
                         }
                     }
@@ -256,7 +256,7 @@ namespace WpfApp
                 {
                     settings.GlossOpacity = 0;
 
-                    // 👇 Also reset slider value in UI
+                    // Also reset slider value in UI
                     if (EffectOptionsPanel.Content is StackPanel panel)
                     {
                         // As with the other resets, this depends on the options panel keeping this
@@ -297,7 +297,7 @@ namespace WpfApp
                 // the result builds up in displayMat.
                 using var displayMat = originalMat.Clone();
 
-                // ✅ 1. Texture (Mist)
+                // 1. Texture (Mist)
                 if (settings.TexturePreview != null)
                 {
                     // Texture is laid over the original. Gloss is then laid over displayMat, so
@@ -306,7 +306,7 @@ namespace WpfApp
                     textured.CopyTo(displayMat);
                 }
 
-                // ✅ 2. Gloss Preview (same logic as texture)
+                // 2. Gloss Preview (same logic as texture)
                 bool applyGloss =
                     (RbGloss.IsChecked == true && settings.GlossAdd && settings.GlossMask != null) ||
                     (RbTexture.IsChecked == true && settings.GlossMask != null);

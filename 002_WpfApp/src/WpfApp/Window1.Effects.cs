@@ -40,7 +40,6 @@ using PrintVision;
 
 namespace WpfApp
 {
-    //新建类型
     public partial class Window1 : System.Windows.Window
     {
         /// <summary>

@@ -282,7 +282,7 @@ namespace WpfApp
         {
             // EnsureTabData guarantees a TabData here, so the limit check and import always have a
             // canvas.
-            var td = EnsureTabData();               // ✅ 没有就自动创建，并显示其 UI
+            var td = EnsureTabData();               // 没有就自动创建，并显示其 UI
 
             if (GetImageCount(td.DesignCanvas) >= MaxImagesPerCanvas)
                 return;
