@@ -102,7 +102,7 @@ public class Converter
                 }
             }
 
-            string outputPath = Path.Combine(outputFolder, $"dxf_preview.jpg");
+            string outputPath = Path.Combine(outputFolder, "dxf_preview.jpg");
             // This only stamps DPI metadata. The pixel size stays 2000x2000 whatever dpi is
             // passed.
             bmp.SetResolution(dpi, dpi); // 保证分辨率

@@ -111,10 +111,9 @@ namespace WpfApp
                     }
                 }
 
-                dynamic dynApp = psApp!;
                 // This late-bound property set also hides an instance that was reused rather than
                 // started here.
-                dynApp.Visible = false;
+                psApp.Visible = false;
             }
             catch (Exception ex)
             {
@@ -141,8 +140,7 @@ namespace WpfApp
 
                 psApp = Activator.CreateInstance(psType);
 
-                dynamic dynApp = psApp!;
-                dynApp.Visible = false;
+                psApp.Visible = false;
             }
             catch (Exception ex)
             {

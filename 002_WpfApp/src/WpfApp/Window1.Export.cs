@@ -221,15 +221,11 @@ namespace WpfApp
             if (originalDpiX < 1 || originalDpiX > 10000) originalDpiX = 96;
             if (originalDpiY < 1 || originalDpiY > 10000) originalDpiY = 96;
 
-            string tempDir = Path.GetTempPath();
-            Guid guid = Guid.NewGuid();
-            string tempFolder = null;
-            string baseName = null;
             // A fresh GUID folder keeps the fixed PNG names below from clashing between calls; the
             // finally block removes it.
-            tempFolder = Path.Combine(tempDir, guid.ToString());
+            string tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempFolder);
-            baseName = Path.Combine(tempFolder, "original.png");
+            string baseName = Path.Combine(tempFolder, "original.png");
             string texturePath = Path.Combine(tempFolder, "texture.png");
             string glossPath = Path.Combine(tempFolder, "gloss.png");
             string addPath = Path.Combine(tempFolder, "add.png");
@@ -259,15 +255,14 @@ namespace WpfApp
                         Marshal.Copy(alphaMat.Data, alphaData, 0, alphaData.Length);
                         foreach (var ch in bgrAChannels) ch.Dispose();
                     }
-                    Mat working = src;
                     // original.png carries the adjusted DPI, so every layer written afterwards
                     // shares the same resolution.
-                    using (Bitmap originalBitmap = BitmapConverter.ToBitmap(working))
+                    using (Bitmap originalBitmap = BitmapConverter.ToBitmap(src))
                     {
                         originalBitmap.SetResolution(originalDpiX, originalDpiY);
                         originalBitmap.Save(baseName, System.Drawing.Imaging.ImageFormat.Png);
                     }
-                    Size currentSize = working.Size();
+                    Size currentSize = src.Size();
                     // These two calls must run before the ImRead calls below, which read back
                     // texture.png and gloss.png. A null or empty layer leaves no file behind.
                     SaveLayerWithDpi(settings.TexturePreview, texturePath, isScaling, scaleX, scaleY, flag, originalDpiX, originalDpiY);
@@ -364,7 +359,7 @@ namespace WpfApp
                         }
                         else
                         {
-                            WhiteTIFF.ConvertImageRgbToCmyk(baseName, outputPath, out float _maxInk , out float _avgInk);
+                            WhiteTIFF.ConvertImageRgbToCmyk(baseName, outputPath, out _, out _);
                         }
                     }
                 }
@@ -415,8 +410,7 @@ namespace WpfApp
         }
         public Mat CreateBlackMat(BitmapSource source)
         {
-            int width = source.PixelWidth;
-            return new Mat(source.PixelHeight, width, MatType.CV_8UC1, Scalar.All(255));
+            return new Mat(source.PixelHeight, source.PixelWidth, MatType.CV_8UC1, Scalar.All(255));
         }
         /// <summary>
         /// Drag-enter and drag-over share this: only file drops show the copy cursor, and marking
@@ -807,7 +801,7 @@ namespace WpfApp
                 // snapshot and the same state can be restored again.
                 var restoredImage = new Image
                 {
-                    Source = (BitmapSource)imgState.Source.Clone(),
+                    Source = imgState.Source.Clone(),
                     Width = imgState.Width,
                     Height = imgState.Height,
                     Stretch = Stretch.Uniform,
@@ -839,9 +833,8 @@ namespace WpfApp
                     Foreground = Brushes.Gray,
                     FontSize = 14
                 };
-                double ddd = 2000;
-                Canvas.SetLeft(emptyText, ddd);
-                Canvas.SetTop(emptyText, ddd);
+                Canvas.SetLeft(emptyText, 2000);
+                Canvas.SetTop(emptyText, 2000);
                 td.DesignCanvas.Children.Add(emptyText);
             }
             UpdateCanvasSize(td);

@@ -451,8 +451,7 @@ namespace WpfApp
                                 // a) 纹理叠加
                                 if (data.TexturePreview != null)
                                 {
-                                    var texMat = data.TexturePreview;
-                                    using (var withTexMat = OverlayTexture(raw, texMat))
+                                    using (var withTexMat = OverlayTexture(raw, data.TexturePreview))
                                     {
                                         withTexMat.CopyTo(effect);
                                     }
