@@ -185,7 +185,7 @@ public class ImagingTests : IDisposable
     }
 
     [Fact]
-    public void GlossMaskTakesTheConnectedRegionAndMask2EveryMatch()
+    public void GlossMaskTakesTheConnectedRegionAndMaskByColorEveryMatch()
     {
         using var src = new Mat(40, 60, MatType.CV_8UC3, new Scalar(0, 0, 0));
         Cv2.Rectangle(src, new Rect(5, 5, 10, 10), new Scalar(0, 0, 200), -1);
